@@ -77,10 +77,11 @@ NTSTATUS NtQuerySystemInformation(int infoClass, void *buffer, uint32_t length, 
     uint32_t count = 0, needed;
     int extended = infoClass == 64;
 
+    NTSTATUS error = 0;
     state_open(&s);
-    rest = state_next(&s, "handle-query-error");
+    if ((rest = state_next(&s, "handle-query-error")) != NULL) error = (NTSTATUS)strtoul(rest, NULL, 16);
     state_close(&s);
-    if (rest) return (NTSTATUS)strtoul(rest, NULL, 16);
+    if (error) return error;
     if (infoClass != 16 && !extended) return STATUS_INVALID_INFO_CLASS;
     if (extended && state_has("extended-table", "refused")) return STATUS_INVALID_INFO_CLASS;
 
