@@ -160,7 +160,7 @@ namespace VediCom
         }
 
         /// <summary>COM2 before COM10; names without a number after "COM" go last, by name.</summary>
-        internal static int ComparePorts(string a, string b)
+        private static int ComparePorts(string a, string b)
         {
             int byNumber = PortNumber(a).CompareTo(PortNumber(b));
             return byNumber != 0 ? byNumber : string.Compare(a, b, StringComparison.OrdinalIgnoreCase);
@@ -220,14 +220,14 @@ namespace VediCom
         }
 
         /// <summary>"@file.inf,%key%;Text" gives "Text"; any other value is returned as it is.</summary>
-        internal static string InfText(string value)
+        private static string InfText(string value)
         {
             if (value == null || !value.StartsWith("@")) return value;
             int separator = value.LastIndexOf(';');
             return separator >= 0 ? value.Substring(separator + 1) : value;
         }
 
-        internal static string TransportOf(string enumerator)
+        private static string TransportOf(string enumerator)
         {
             switch (enumerator.ToUpperInvariant())
             {
@@ -262,6 +262,8 @@ namespace VediCom
             Dictionary<string, PortStatus> byDevice = new Dictionary<string, PortStatus>(StringComparer.OrdinalIgnoreCase);
             foreach (PortStatus port in snapshot.Ports) byDevice[port.Info.DevicePath] = port;
             Dictionary<int, IntPtr> owners = new Dictionary<int, IntPtr>();
+            // Details of each holding process, read once per scan however many ports it holds.
+            Dictionary<int, PortUsage> holders = new Dictionary<int, PortUsage>();
             try
             {
                 // 64-bit layouts: the extended table has two ULONG_PTR of header and 40-byte
@@ -286,7 +288,9 @@ namespace VediCom
                     if (name == null || !byDevice.TryGetValue(name, out port)) continue;
                     // One entry per process and port, however many handles it holds.
                     if (port.Usages.Exists(u => u.ProcessId == pid)) continue;
-                    port.Usages.Add(Usage(pid));
+                    PortUsage usage;
+                    if (!holders.TryGetValue(pid, out usage)) holders[pid] = usage = Usage(pid);
+                    port.Usages.Add(usage);
                 }
             }
             finally

@@ -35,15 +35,14 @@ BOOL CloseHandle(HANDLE handle)
 BOOL DuplicateHandle(HANDLE sourceProcess, HANDLE sourceHandle, HANDLE targetProcess, HANDLE *targetHandle,
                      DWORD access, BOOL inherit, DWORD options)
 {
-    uint64_t v = (uint64_t)(uintptr_t)sourceProcess;
-    uint32_t pid = (uint32_t)v, value = (uint32_t)(uintptr_t)sourceHandle;
+    uint32_t pid = process_pid(sourceProcess), value = (uint32_t)(uintptr_t)sourceHandle;
     handle_t h;
     (void)access; (void)inherit; (void)options;
     if (handle_tag(sourceProcess) != (int)TAG_PROCESS || targetProcess != CURRENT_PROCESS) {
         SET_LAST_ERROR(ERROR_INVALID_HANDLE);
         return 0;
     }
-    if (!(((v >> 32) & 0xFFFFFF) & PROCESS_DUP_HANDLE)) { SET_LAST_ERROR(ERROR_ACCESS_DENIED); return 0; }
+    if (!(process_access(sourceProcess) & PROCESS_DUP_HANDLE)) { SET_LAST_ERROR(ERROR_ACCESS_DENIED); return 0; }
     if (!find_handle(pid, value, &h)) { SET_LAST_ERROR(ERROR_INVALID_HANDLE); return 0; }
     *targetHandle = copy_handle(pid, value);
     return 1;
@@ -54,22 +53,21 @@ DWORD GetFileType(HANDLE handle)
     handle_t h;
     if (!copy_target(handle, &h)) { SET_LAST_ERROR(ERROR_INVALID_HANDLE); return FILE_TYPE_UNKNOWN; }
     if (strcmp(h.type, "File") != 0) return FILE_TYPE_UNKNOWN;
-    if (strncmp(h.name, "\\Device\\NamedPipe\\", 18) == 0) return FILE_TYPE_PIPE;
+    if (is_pipe(&h)) return FILE_TYPE_PIPE;
     if (strncmp(h.name, "\\Device\\HarddiskVolume", 22) == 0) return FILE_TYPE_DISK;
     return FILE_TYPE_CHAR;
 }
 
 BOOL QueryFullProcessImageNameW(HANDLE process, DWORD flags, WCHAR *buffer, DWORD *size)
 {
-    uint64_t v = (uint64_t)(uintptr_t)process;
     char path[1024];
     size_t chars;
     (void)flags;
-    if (handle_tag(process) != (int)TAG_PROCESS || !find_process((uint32_t)v, path, sizeof path)) {
+    if (handle_tag(process) != (int)TAG_PROCESS || !find_process(process_pid(process), path, sizeof path)) {
         SET_LAST_ERROR(ERROR_INVALID_HANDLE);
         return 0;
     }
-    if (!(((v >> 32) & 0xFFFFFF) & (PROCESS_QUERY_LIMITED_INFORMATION | PROCESS_QUERY_INFORMATION)) || strcmp(path, "-") == 0) {
+    if (!(process_access(process) & (PROCESS_QUERY_LIMITED_INFORMATION | PROCESS_QUERY_INFORMATION)) || strcmp(path, "-") == 0) {
         SET_LAST_ERROR(ERROR_ACCESS_DENIED);
         return 0;
     }

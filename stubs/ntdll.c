@@ -129,7 +129,7 @@ NTSTATUS NtQueryObject(HANDLE handle, int infoClass, void *buffer, uint32_t leng
     if (!copy_target(handle, &h)) return STATUS_INVALID_HANDLE;
     text = infoClass == 1 ? h.name : h.type;
     /* As on Windows, the name of a synchronous pipe is not answered while its read is pending. */
-    if (infoClass == 1 && strncmp(h.name, "\\Device\\NamedPipe\\", 18) == 0)
+    if (infoClass == 1 && is_pipe(&h))
         for (;;) pause();
     header = infoClass == 1 ? sizeof(UNICODE_STRING) : OBJECT_TYPE_INFORMATION_SIZE;
     chars = utf16_from_utf8(text, NULL);

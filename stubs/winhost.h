@@ -49,6 +49,10 @@ static HANDLE copy_handle(uint32_t pid, uint32_t value)
 
 static int handle_tag(HANDLE h) { return (int)((uint64_t)(uintptr_t)h >> 56); }
 
+static uint32_t process_pid(HANDLE h) { return (uint32_t)(uintptr_t)h; }
+
+static uint32_t process_access(HANDLE h) { return (uint32_t)(((uint64_t)(uintptr_t)h >> 32) & 0xFFFFFF); }
+
 /* ------------------------------------------------------------------ the state file */
 
 typedef struct { char *text; char *pos; } state_t;
@@ -151,6 +155,9 @@ static int copy_target(HANDLE h, handle_t *out)
     uint64_t v = (uint64_t)(uintptr_t)h;
     return handle_tag(h) == (int)TAG_COPY && find_handle((uint32_t)(v >> 24), (uint32_t)(v & 0xFFFFFF), out);
 }
+
+/* Pipes, whose name query can wait forever on Windows. */
+static int is_pipe(const handle_t *h) { return strncmp(h->name, "\\Device\\NamedPipe\\", 18) == 0; }
 
 /* ------------------------------------------------------------------ UTF-16 */
 

@@ -15,15 +15,15 @@ namespace VediCom.Tests
     /// </summary>
     internal static class StandIns
     {
-        public static readonly string Stubs;
-        private static readonly string Work = Path.Combine(Path.GetTempPath(), "vedicom-tests-" + Process.GetCurrentProcess().Id);
+        private static readonly string Stubs;
+        public static readonly string WorkDir = Path.Combine(Path.GetTempPath(), "vedicom-tests-" + Process.GetCurrentProcess().Id);
 
         static StandIns()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs", "registry"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
             Stubs = Path.Combine(dir, "stubs");
-            string registry = Path.Combine(Work, "registry");
+            string registry = Path.Combine(WorkDir, "registry");
             foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "registry"), "values.xml", SearchOption.AllDirectories))
             {
                 string copy = registry + file.Substring(Path.Combine(Stubs, "registry").Length);
@@ -36,20 +36,16 @@ namespace VediCom.Tests
         /// <summary>The stand-in machine of stubs/machine.txt, or the state given, with these lines added.</summary>
         public static void Machine(params string[] lines)
         {
-            string path = Path.Combine(Work, "machine.txt");
-            File.WriteAllLines(path, File.ReadAllLines(Path.Combine(Stubs, "machine.txt")).Concat(lines));
-            Environment.SetEnvironmentVariable("VEDICOM_MACHINE", path);
+            OnlyMachine(File.ReadAllLines(Path.Combine(Stubs, "machine.txt")).Concat(lines).ToArray());
         }
 
         /// <summary>A machine state of just these lines.</summary>
         public static void OnlyMachine(params string[] lines)
         {
-            string path = Path.Combine(Work, "machine.txt");
+            string path = Path.Combine(WorkDir, "machine.txt");
             File.WriteAllLines(path, lines);
             Environment.SetEnvironmentVariable("VEDICOM_MACHINE", path);
         }
-
-        public static string WorkDir { get { return Work; } }
 
         public static bool Until(Func<bool> done, int milliseconds = 5000)
         {
