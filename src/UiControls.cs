@@ -11,6 +11,8 @@ namespace VediCom {
         private bool _hover;
         private bool _pressed;
         private Font _font;
+        // True while _font is the one this button created; Font may be the parent's or shared.
+        private bool _ownsFont;
         private string _glyph;
 
         public UiButton() {
@@ -19,6 +21,7 @@ namespace VediCom {
             Cursor = Cursors.Hand;
             TabStop = true;
             _font = Theme.FontUi(9.75f, FontStyle.Bold);
+            _ownsFont = true;
             Height = Theme.Px(36f);
         }
 
@@ -35,7 +38,8 @@ namespace VediCom {
 
         protected override void OnFontChanged(EventArgs e) {
             base.OnFontChanged(e);
-            if (_font != null) _font.Dispose();
+            if (_ownsFont) _font.Dispose();
+            _ownsFont = false;
             _font = Font;
             Invalidate();
         }
@@ -102,7 +106,7 @@ namespace VediCom {
             // Glyph and text are centred as one block; when together they are wider than the
             // button, the start clamps to 0.
             int left = Math.Max(0, (Width - textWidth - glyphWidth) / 2);
-            Rectangle textRect = new Rectangle(left, 0, textWidth + 2, Height);
+            Rectangle textRect = new Rectangle(left + glyphWidth, 0, textWidth + 2, Height);
             if (glyphWidth > 0) Theme.DrawText(g, _glyph, _font, textColor, new Rectangle(left, 0, glyphWidth, Height), TextFormatFlags.Default);
             Theme.DrawText(g, text, _font, textColor, textRect, TextFormatFlags.Default);
         }
@@ -125,6 +129,11 @@ namespace VediCom {
 
         protected override void OnGotFocus(EventArgs e) { Invalidate(); base.OnGotFocus(e); }
         protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing && _ownsFont) _font.Dispose();
+            base.Dispose(disposing);
+        }
     }
 
     /// <summary>Switch-style toggle with a text label beside the track.</summary>
@@ -191,6 +200,11 @@ namespace VediCom {
 
             Rectangle textRect = new Rectangle(knob + Theme.Px(8f), 0, Width - knob - Theme.Px(8f), Height);
             Theme.DrawText(g, Text, _labelFont, _hover ? Theme.TextPrimary : Theme.TextSecondary, textRect, TextFormatFlags.Default);
+        }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing) _labelFont.Dispose();
+            base.Dispose(disposing);
         }
     }
 }

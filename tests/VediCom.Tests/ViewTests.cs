@@ -65,6 +65,42 @@ namespace VediCom.Tests
             Theme.Scale = scale;
         }
 
+        [Fact]
+        public void ButtonDrawsTheTextAfterTheGlyphAndDisposesOnlyItsOwnFont()
+        {
+            float scale = Theme.Scale;
+            Theme.Scale = 1f;
+            using (UiButton button = new UiButton { Text = "Aggiorna ora", StyleKind = UiButton.Style.Primary, Size = new Size(240, 36) })
+            {
+                Func<int> inkWidth = () =>
+                {
+                    using (Bitmap bitmap = new Bitmap(240, 36))
+                    using (Graphics g = Graphics.FromImage(bitmap))
+                    {
+                        StandIns.Call(button, "OnPaint", new PaintEventArgs(g, new Rectangle(0, 0, 240, 36)));
+                        int left = -1, right = -1;
+                        for (int x = 3; x < 237; x++)
+                            for (int y = 3; y < 33; y++)
+                                if (bitmap.GetPixel(x, y).R > 150) { if (left < 0) left = x; right = x; }
+                        return right - left;
+                    }
+                };
+                int alone = inkWidth();
+                button.Glyph = "#";
+                Assert.True(inkWidth() > alone + 8);
+
+                // A font set on the button stays usable by its other users once replaced.
+                using (Font shared = Theme.FontUi(9f))
+                using (Font other = Theme.FontUi(10f))
+                {
+                    button.Font = shared;
+                    button.Font = other;
+                    Assert.True(shared.GetHeight() > 0f);
+                }
+            }
+            Theme.Scale = scale;
+        }
+
         private static bool Ink(Bitmap bitmap, int y)
         {
             for (int x = 0; x < bitmap.Width; x++) if (bitmap.GetPixel(x, y).G > 100) return true;
