@@ -129,7 +129,7 @@ namespace VediCom {
 
         // ---------------------------------------------------------------- geometry
 
-        private float CardHeight { get { return Theme.Pxf(122f); } }
+        private float CardHeight { get { return Theme.Pxf(CardRenderer.CardHeight); } }
 
         private float ContentHeight {
             get {
