@@ -32,7 +32,7 @@ namespace VediCom {
         private DateTime _toastUntil;
         private bool _isLoading;
         private bool _scrollbarHot;
-        private int _visibleBusyCards;
+        private int _busyCards;
 
         private Bitmap _contentCache;
         private bool _contentCacheValid;
@@ -105,7 +105,7 @@ namespace VediCom {
 
             // Counts every busy port, on screen or not; InvalidateBusyCards skips the ones
             // scrolled out of view.
-            _visibleBusyCards = CountBusy();
+            _busyCards = CountBusy();
             UpdateAnimation();
             ClampScroll();
             _contentCacheValid = false;
@@ -262,7 +262,7 @@ namespace VediCom {
         }
 
         private void DrawPulseOverlay(Graphics g, Rectangle clip) {
-            if (_visibleBusyCards == 0) return;
+            if (_busyCards == 0) return;
             for (int i = 0; i < _ports.Count; i++) {
                 if (!_ports[i].IsBusy) continue;
                 RectangleF rect = CardRect(i);
@@ -338,7 +338,7 @@ namespace VediCom {
         // ---------------------------------------------------------------- animation
 
         private void AnimationTick(object sender, EventArgs e) {
-            if (_visibleBusyCards > 0) {
+            if (_busyCards > 0) {
                 // At 0.075 per 66 ms tick the phase wraps after about 14 ticks, so one pulse lasts
                 // roughly 0.9 s.
                 _pulse += 0.075f;
@@ -353,7 +353,7 @@ namespace VediCom {
 
             // The timer stops itself once nothing animates; SetPorts and ShowToast restart it
             // through UpdateAnimation.
-            if (_visibleBusyCards == 0 && string.IsNullOrEmpty(_toast)) _animation.Stop();
+            if (_busyCards == 0 && string.IsNullOrEmpty(_toast)) _animation.Stop();
         }
 
         private void InvalidateBusyCards() {
@@ -366,7 +366,7 @@ namespace VediCom {
         }
 
         private void UpdateAnimation() {
-            if (_visibleBusyCards > 0 || !string.IsNullOrEmpty(_toast)) {
+            if (_busyCards > 0 || !string.IsNullOrEmpty(_toast)) {
                 if (!_animation.Enabled) _animation.Start();
             } else {
                 _animation.Stop();
