@@ -76,18 +76,18 @@ namespace VediCom
             }
 
             float pad = Theme.Pxf(16f);
-            float top0 = Theme.Pxf(14f);
+            float topPad = Theme.Pxf(14f);
             // Same horizontal placement as StatusPillBounds, kept in step by hand. Changing the
             // padding or width in one place without the other moves the hit area away from the
             // painted pill.
             RectangleF pill = new RectangleF(
                 bounds.Right - pad - Theme.Pxf(104f),
-                bounds.Y + top0,
+                bounds.Y + topPad,
                 Theme.Pxf(104f),
                 Theme.Pxf(24f));
             DrawStatusPill(g, pill, busy, pulse);
 
-            RectangleF badge = new RectangleF(bounds.X + pad, bounds.Y + top0, Theme.Pxf(92f), Theme.Pxf(54f));
+            RectangleF badge = new RectangleF(bounds.X + pad, bounds.Y + topPad, Theme.Pxf(92f), Theme.Pxf(54f));
             DrawPortBadge(g, badge, status.Info.PortName, busy);
 
             float contentLeft = badge.Right + Theme.Pxf(16f);
@@ -106,12 +106,12 @@ namespace VediCom
                     title,
                     titleFont,
                     Theme.TextPrimary,
-                    new Rectangle((int)contentLeft, (int)(bounds.Y + top0 - Theme.Pxf(1f)), (int)contentWidth, (int)Theme.Pxf(21f)),
+                    new Rectangle((int)contentLeft, (int)(bounds.Y + topPad - Theme.Pxf(1f)), (int)contentWidth, (int)Theme.Pxf(21f)),
                     TextFormatFlags.EndEllipsis);
             }
 
-            DrawMetaLine(g, status.Info, new RectangleF(contentLeft, bounds.Y + top0 + Theme.Pxf(23f), contentWidth, Theme.Pxf(18f)));
-            DrawProcessLine(g, status, new RectangleF(contentLeft, bounds.Y + top0 + Theme.Pxf(46f), contentWidth, Theme.Pxf(26f)));
+            DrawMetaLine(g, status.Info, new RectangleF(contentLeft, bounds.Y + topPad + Theme.Pxf(23f), contentWidth, Theme.Pxf(18f)));
+            DrawProcessLine(g, status, new RectangleF(contentLeft, bounds.Y + topPad + Theme.Pxf(46f), contentWidth, Theme.Pxf(26f)));
 
             // The duration line is right-aligned just under the pill. It is drawn only when the
             // caller passes a busy time, not whenever the status is busy.

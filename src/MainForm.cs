@@ -385,8 +385,8 @@ namespace VediCom
             if (!_liveDotRect.IntersectsWith(clip)) return;
             // The ring grows from 5 to 9 scaled pixels while its alpha fades from 40 to 0 over one
             // cycle.
-            float rr = Theme.Pxf(5f) + Theme.Pxf(4f) * _pulse;
-            Theme.FillCircle(g, _liveDotCenter.X, _liveDotCenter.Y, rr,
+            float ring = Theme.Pxf(5f) + Theme.Pxf(4f) * _pulse;
+            Theme.FillCircle(g, _liveDotCenter.X, _liveDotCenter.Y, ring,
                 Theme.WithAlpha(Theme.Green, (int)(40 * (1f - _pulse))));
         }
 

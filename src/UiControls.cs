@@ -183,9 +183,9 @@ namespace VediCom {
             Graphics g = e.Graphics;
             Theme.EnableQuality(g);
             // The track is 34 scaled pixels wide, and the label starts 8 further right.
-            int knob = Theme.Px(34f);
+            int trackW = Theme.Px(34f);
             int trackH = Theme.Px(18f);
-            RectangleF track = new RectangleF(0f, (Height - trackH) / 2f, knob, trackH);
+            RectangleF track = new RectangleF(0f, (Height - trackH) / 2f, trackW, trackH);
 
             Color fill = _checked ? Theme.Blend(Theme.Accent, Theme.AccentDeep, 0.35f) : Color.FromArgb(38, 50, 66);
             // Hover lightens whichever fill is current by 8% toward white.
@@ -198,7 +198,7 @@ namespace VediCom {
             float cx = _checked ? track.Right - inner - Theme.Pxf(2f) : track.X + Theme.Pxf(2f);
             Theme.FillCircle(g, cx + (inner / 2f), track.Y + (trackH / 2f), inner / 2f, _checked ? Color.White : Color.FromArgb(150, 164, 180));
 
-            Rectangle textRect = new Rectangle(knob + Theme.Px(8f), 0, Width - knob - Theme.Px(8f), Height);
+            Rectangle textRect = new Rectangle(trackW + Theme.Px(8f), 0, Width - trackW - Theme.Px(8f), Height);
             Theme.DrawText(g, Text, _labelFont, _hover ? Theme.TextPrimary : Theme.TextSecondary, textRect, TextFormatFlags.Default);
         }
 
