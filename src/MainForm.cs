@@ -583,8 +583,6 @@ namespace VediCom
         // ------------------------------------------------------------------ layout
         protected override void OnResize(EventArgs e)
         {
-            // Resize messages can arrive before the handle exists, so layout is guarded by the
-            // scale.
             base.OnResize(e);
             // Windows può inviare resize prima che OnHandleCreated abbia inizializzato Theme.Scale.
             if (Theme.Scale > 0f) LayoutChildren();
